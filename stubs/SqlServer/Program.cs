@@ -49,6 +49,7 @@ namespace SqlServerStandIn
                         var reply = new BinaryWriter(new MemoryStream(), Encoding.Unicode);
                         if (type == 0x12)
                         {
+                            // VERSION, ENCRYPTION 2 (not supported, so no TLS), INSTOPT and MARS.
                             reply.Write(new byte[] { 0, 0, 21, 0, 6, 1, 0, 27, 0, 1, 2, 0, 28, 0, 1, 4, 0, 29, 0, 1, 0xFF,
                                 16, 0, 0, 0, 0, 0, 2, 0, 0 });
                         }
