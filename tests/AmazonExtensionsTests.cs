@@ -13,11 +13,19 @@ namespace ServiceUtilities.Tests
     /// </summary>
     public class AmazonExtensionsTests
     {
-        internal static GetObjectResponse Download(string key, out byte[] content)
+        /// <summary>
+        /// A client with the same settings that the uploads use.
+        /// </summary>
+        internal static AmazonS3Client NewClient()
         {
             var config = Globals.AmazonUploadConfig;
-            using (var client = new AmazonS3Client(config.AccessKeyId, config.SecretAccessKeyId, config.RegionEndpoint))
-            using (var response = client.GetObject(config.BucketName, key))
+            return new AmazonS3Client(config.AccessKeyId, config.SecretAccessKeyId, config.RegionEndpoint);
+        }
+
+        internal static GetObjectResponse Download(string key, out byte[] content)
+        {
+            using (var client = NewClient())
+            using (var response = client.GetObject(Globals.AmazonUploadConfig.BucketName, key))
             using (var bytes = new MemoryStream())
             {
                 response.ResponseStream.CopyTo(bytes);

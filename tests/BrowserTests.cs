@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
-using Amazon.S3;
 using Common;
 using OpenQA.Selenium;
 using OpenQA.Selenium.Chrome;
@@ -44,10 +43,9 @@ namespace ServiceUtilities.Tests
 
         private static string[] ListKeys(string prefix)
         {
-            var config = Globals.AmazonUploadConfig;
-            using (var client = new AmazonS3Client(config.AccessKeyId, config.SecretAccessKeyId, config.RegionEndpoint))
+            using (var client = AmazonExtensionsTests.NewClient())
             {
-                return client.ListObjects(config.BucketName, prefix).S3Objects.Select(o => o.Key).ToArray();
+                return client.ListObjects(Globals.AmazonUploadConfig.BucketName, prefix).S3Objects.Select(o => o.Key).ToArray();
             }
         }
 
