@@ -47,20 +47,19 @@ namespace ServiceUtilities
         /// </summary>
         public static void UploadImageToAmazonS3(this FileStream fileStream, string fileKey, AmazonUploadConfig uploadConfig)
         {
-            var client = new AmazonS3Client(uploadConfig.AccessKeyId,
-                uploadConfig.SecretAccessKeyId, uploadConfig.RegionEndpoint);
-
+            using (var client = new AmazonS3Client(uploadConfig.AccessKeyId,
+                uploadConfig.SecretAccessKeyId, uploadConfig.RegionEndpoint))
             using (var fileTransferUtilityRequest = new TransferUtility(client))
             {
                 var fileTransferUtilityRequest1 = fileTransferUtilityRequest;
-                // The 512000-byte part size applies only when the transfer utility splits the
-                // upload into parts.
+                // The 5 MiB part size, the smallest that S3 takes, applies only when the transfer
+                // utility splits the upload into parts.
                 var transferUtilityUploadRequest = new TransferUtilityUploadRequest
                 {
                     BucketName = uploadConfig.BucketName,
                     InputStream = fileStream,
                     StorageClass = S3StorageClass.ReducedRedundancy,
-                    PartSize = 512000,
+                    PartSize = 5242880,
                     Key = fileKey,
                     CannedACL = S3CannedACL.BucketOwnerFullControl,
                     AutoCloseStream = false,
@@ -77,9 +76,8 @@ namespace ServiceUtilities
         public static void UploadImageAsByteArray(this byte[] content, string fileKey, AmazonUploadConfig uploadConfig
        )
         {
-            var client = new AmazonS3Client(uploadConfig.AccessKeyId,
-                uploadConfig.SecretAccessKeyId, uploadConfig.RegionEndpoint);
-
+            using (var client = new AmazonS3Client(uploadConfig.AccessKeyId,
+                uploadConfig.SecretAccessKeyId, uploadConfig.RegionEndpoint))
             using (var fileTransferUtilityRequest = new TransferUtility(client))
             {
                 var fileTransferUtilityRequest1 = fileTransferUtilityRequest;
@@ -88,7 +86,7 @@ namespace ServiceUtilities
                     BucketName = uploadConfig.BucketName,
                     InputStream = new MemoryStream(content),
                     StorageClass = S3StorageClass.ReducedRedundancy,
-                    PartSize = 512000,
+                    PartSize = 5242880,
                     Key =fileKey,
                     CannedACL = S3CannedACL.BucketOwnerFullControl,
                     AutoCloseStream = false,
@@ -107,9 +105,8 @@ namespace ServiceUtilities
         {
             using (var stream = new MemoryStream(Encoding.UTF8.GetBytes(toUpload)))
             {
-                var client = new AmazonS3Client(uploadConfig.AccessKeyId,
-                    uploadConfig.SecretAccessKeyId, uploadConfig.RegionEndpoint);
-
+                using (var client = new AmazonS3Client(uploadConfig.AccessKeyId,
+                    uploadConfig.SecretAccessKeyId, uploadConfig.RegionEndpoint))
                 using (var fileTransferUtilityRequest = new TransferUtility(client))
                 {
                     var fileTransferUtilityRequest1 = fileTransferUtilityRequest;
@@ -118,7 +115,7 @@ namespace ServiceUtilities
                         BucketName = uploadConfig.BucketName,
                         InputStream = stream,
                         StorageClass = S3StorageClass.ReducedRedundancy,
-                        PartSize = 512000,
+                        PartSize = 5242880,
                         Key = fileKey,
                         CannedACL = S3CannedACL.BucketOwnerFullControl,
                         AutoCloseStream = false,

@@ -54,9 +54,10 @@ namespace ServiceUtilities
         /// </summary>
         public static void NotifyReInitialise()
         {
-            if (h != null)
+            var handler = h;
+            if (handler != null)
             {
-                h(null, EventArgs.Empty);
+                handler(null, EventArgs.Empty);
             }
         }
 

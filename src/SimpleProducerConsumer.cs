@@ -121,10 +121,12 @@ namespace ServiceUtilities
                         // includes boxes given to Enqueue(StrongBox) with a null Value.
                         if (item != null)
                         {
-                            consuming = true;
                             try
                             {
+                                consuming = true;
                                 consumerAction(item);
+                                lock (synclock)
+                                    consuming = false;
                             }
                             catch (ThreadAbortException)
                             {
@@ -148,8 +150,16 @@ namespace ServiceUtilities
         {
             StrongBox<T> trash;
             while (queue.TryDequeue(out trash)) ;
-            if (consuming)
-                executionThread.Abort();
+            // Under the lock, consuming is true only inside the consumer's try, so the abort
+            // lands there and is reset.
+            lock (synclock)
+            {
+                if (consuming)
+                {
+                    consuming = false;
+                    executionThread.Abort();
+                }
+            }
         }
 
         private bool m_IsDisposed = false;
@@ -185,9 +195,9 @@ namespace ServiceUtilities
 
         protected virtual void FreeManagedResources()
         {
+            executionThread.Join();
             consumerAction = null;
             queueWaitHandle.Dispose();
-            executionThread.Join();
         }
 
         protected virtual void FreeUnmanagedResources()

@@ -86,5 +86,41 @@ namespace ServiceUtilities.Tests
             disposing.Start();
             Assert.True(disposing.Join(waitMilliseconds), "Dispose waits for the consumer thread to end");
         }
+
+        [Fact]
+        public void AbortBetweenItemsLeavesTheThreadRunning()
+        {
+            var last = new ManualResetEventSlim();
+            using (var queue = new SimpleProducerConsumer<int>(item => { if (item < 0) last.Set(); }))
+            {
+                for (var round = 0; round < 50; round++)
+                {
+                    for (var item = 0; item < 10000; item++)
+                        queue.Enqueue(item);
+                    queue.Abort();
+                }
+                queue.Enqueue(-1);
+                Assert.True(last.Wait(waitMilliseconds));
+            }
+        }
+
+        [Fact]
+        public void DisposeLetsTheConsumerFinishWhatIsQueued()
+        {
+            var consumed = 0;
+            var started = new ManualResetEventSlim();
+            using (var queue = new SimpleProducerConsumer<int>(item =>
+                {
+                    started.Set();
+                    Thread.Sleep(20);
+                    Interlocked.Increment(ref consumed);
+                }))
+            {
+                for (var item = 1; item <= 5; item++)
+                    queue.Enqueue(item);
+                Assert.True(started.Wait(waitMilliseconds));
+            }
+            Assert.Equal(5, consumed);
+        }
     }
 }
