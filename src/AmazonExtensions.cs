@@ -49,9 +49,8 @@ namespace ServiceUtilities
         {
             using (var client = new AmazonS3Client(uploadConfig.AccessKeyId,
                 uploadConfig.SecretAccessKeyId, uploadConfig.RegionEndpoint))
-            using (var fileTransferUtilityRequest = new TransferUtility(client))
+            using (var fileTransferUtility = new TransferUtility(client))
             {
-                var fileTransferUtilityRequest1 = fileTransferUtilityRequest;
                 // The 5 MiB part size, the smallest that S3 takes, applies only when the transfer
                 // utility splits the upload into parts.
                 var transferUtilityUploadRequest = new TransferUtilityUploadRequest
@@ -65,7 +64,7 @@ namespace ServiceUtilities
                     AutoCloseStream = false,
                     ContentType = "image/jpeg"
                 };
-                fileTransferUtilityRequest1.Upload(transferUtilityUploadRequest);
+                fileTransferUtility.Upload(transferUtilityUploadRequest);
             }
         }
 
@@ -73,26 +72,24 @@ namespace ServiceUtilities
         /// Same settings as the stream upload, sent from a MemoryStream over content. Synchronous:
         /// returns when the upload finishes or throws.
         /// </summary>
-        public static void UploadImageAsByteArray(this byte[] content, string fileKey, AmazonUploadConfig uploadConfig
-       )
+        public static void UploadImageAsByteArray(this byte[] content, string fileKey, AmazonUploadConfig uploadConfig)
         {
             using (var client = new AmazonS3Client(uploadConfig.AccessKeyId,
                 uploadConfig.SecretAccessKeyId, uploadConfig.RegionEndpoint))
-            using (var fileTransferUtilityRequest = new TransferUtility(client))
+            using (var fileTransferUtility = new TransferUtility(client))
             {
-                var fileTransferUtilityRequest1 = fileTransferUtilityRequest;
                 var transferUtilityUploadRequest = new TransferUtilityUploadRequest
                 {
                     BucketName = uploadConfig.BucketName,
                     InputStream = new MemoryStream(content),
                     StorageClass = S3StorageClass.ReducedRedundancy,
                     PartSize = 5242880,
-                    Key =fileKey,
+                    Key = fileKey,
                     CannedACL = S3CannedACL.BucketOwnerFullControl,
                     AutoCloseStream = false,
                     ContentType = "image/jpeg"
                 };
-                fileTransferUtilityRequest1.Upload(transferUtilityUploadRequest);
+                fileTransferUtility.Upload(transferUtilityUploadRequest);
             }
         }
 
@@ -100,16 +97,14 @@ namespace ServiceUtilities
         /// Sends the UTF-8 bytes as text/plain. AutoCloseStream is false, so the using block is
         /// what disposes the stream.
         /// </summary>
-        public static void UploadStringToAmazonS3(this string toUpload, string fileKey, AmazonUploadConfig uploadConfig
-            )
+        public static void UploadStringToAmazonS3(this string toUpload, string fileKey, AmazonUploadConfig uploadConfig)
         {
             using (var stream = new MemoryStream(Encoding.UTF8.GetBytes(toUpload)))
             {
                 using (var client = new AmazonS3Client(uploadConfig.AccessKeyId,
                     uploadConfig.SecretAccessKeyId, uploadConfig.RegionEndpoint))
-                using (var fileTransferUtilityRequest = new TransferUtility(client))
+                using (var fileTransferUtility = new TransferUtility(client))
                 {
-                    var fileTransferUtilityRequest1 = fileTransferUtilityRequest;
                     var transferUtilityUploadRequest = new TransferUtilityUploadRequest
                     {
                         BucketName = uploadConfig.BucketName,
@@ -121,7 +116,7 @@ namespace ServiceUtilities
                         AutoCloseStream = false,
                         ContentType = "text/plain"
                     };
-                    fileTransferUtilityRequest1.Upload(transferUtilityUploadRequest);
+                    fileTransferUtility.Upload(transferUtilityUploadRequest);
                 }
             }
         }
