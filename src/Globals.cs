@@ -15,7 +15,7 @@ namespace ServiceUtilities
         /// Backing delegate for ReInitialise. It changes only through the compare-exchange loops
         /// below.
         /// </summary>
-        private static EventHandler h;
+        private static EventHandler reInitialise;
 
         /// <summary>
         /// Retries until no other thread swapped the delegate between the read and the write, so
@@ -26,24 +26,24 @@ namespace ServiceUtilities
             add
             {
                 EventHandler prev;
-                EventHandler current = h;
+                EventHandler current = reInitialise;
                 do
                 {
                     prev = current;
                     var comb = (EventHandler) Delegate.Combine(prev, value);
-                    current = System.Threading.Interlocked.CompareExchange(ref h, comb, prev);
+                    current = System.Threading.Interlocked.CompareExchange(ref reInitialise, comb, prev);
                 }
                 while (current != prev);
             }
             remove
             {
                 EventHandler prev;
-                EventHandler current = h;
+                EventHandler current = reInitialise;
                 do
                 {
                     prev = current;
                     var newref = (EventHandler) Delegate.Remove(prev, value);
-                    current = System.Threading.Interlocked.CompareExchange(ref h, newref, prev);
+                    current = System.Threading.Interlocked.CompareExchange(ref reInitialise, newref, prev);
                 }
                 while (current != prev);
             }
@@ -54,7 +54,7 @@ namespace ServiceUtilities
         /// </summary>
         public static void NotifyReInitialise()
         {
-            var handler = h;
+            var handler = reInitialise;
             if (handler != null)
             {
                 handler(null, EventArgs.Empty);
