@@ -128,11 +128,11 @@ namespace ServiceUtilities
                         command.CommandType = type;
                         command.CommandTimeout = timeOut;
                         connection.Open();
-                        object readerObject = command.ExecuteScalar();
+                        object scalar = command.ExecuteScalar();
                         T returnValue = default(T);
-                        if (readerObject != null && readerObject != DBNull.Value)
+                        if (scalar != null && scalar != DBNull.Value)
                         {
-                            returnValue = (T)readerObject;
+                            returnValue = (T)scalar;
                         }
                         connection.Close();
                         log.DebugFormat(
@@ -165,7 +165,7 @@ namespace ServiceUtilities
                 throw new ArgumentNullException("connectionString");
             }
 
-            var dataQuest = new List<T>();
+            var items = new List<T>();
             try
             {
                 using (var connection = new SqlConnection(connectionString))
@@ -187,7 +187,7 @@ namespace ServiceUtilities
                         {
                             while (reader.Read())
                             {
-                                dataQuest.Add(
+                                items.Add(
                                     action != null 
                                     ? action(reader) 
                                     : (default(T) != null 
@@ -199,11 +199,11 @@ namespace ServiceUtilities
                         log.InfoFormat(
                             "{0}: Items returned={1}",
                             sql,
-                            dataQuest.Count);
+                            items.Count);
                     }
                 }
 
-              return dataQuest;
+                return items;
             }
             catch (Exception ex)
             {
