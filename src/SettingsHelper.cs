@@ -13,10 +13,10 @@ namespace ServiceUtilities
         /// </summary>
         public static bool GetBoolean(string paramName, bool defaultValue)
         {
-            string[] aryBool = { "on", "yes", "true", "1", "y" };
+            string[] trueValues = { "on", "yes", "true", "1", "y" };
             string stringValue = ConfigurationManager.AppSettings[paramName];
             return stringValue != null 
-                ? aryBool.Any(t => stringValue.Equals(t, StringComparison.OrdinalIgnoreCase))
+                ? trueValues.Any(t => stringValue.Equals(t, StringComparison.OrdinalIgnoreCase))
                 : defaultValue;
         }
 
