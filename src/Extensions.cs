@@ -40,10 +40,10 @@ namespace ServiceUtilities
             }
         }
 
-         /// <summary>
-         /// A null source throws. Null items render as empty strings.
-         /// </summary>
-         public static string Join<T>(this IEnumerable<T> source, string seperator)
+        /// <summary>
+        /// A null source throws. Null items render as empty strings.
+        /// </summary>
+        public static string Join<T>(this IEnumerable<T> source, string seperator)
         {
             if (source == null)
             {
